@@ -206,7 +206,7 @@ namespace SelbeZo.MeshProcessing
         /// <param name="kernelSource">カーネルソース</param>
         /// <param name="buildOptions">ビルドオプション</param>
         /// <returns>キャッシュからロードしたプログラム。キャッシュがない場合は既定値</returns>
-        public Program LoadFromCache(Context context, Device device, string kernelSource, string buildOptions)
+        public OpenCL.Net.Program LoadFromCache(Context context, Device device, string kernelSource, string buildOptions)
         {
             string cacheKey = GenerateCacheKey(kernelSource, device, buildOptions);
             
@@ -259,7 +259,7 @@ namespace SelbeZo.MeshProcessing
                             
                             // プログラムを作成して返す
                             var program = CreateProgramFromBinary(context, device, binary);
-                            if (!program.Equals(default(Program)))
+                            if (!program.Equals(default(OpenCL.Net.Program)))
                             {
                                 return program;
                             }
@@ -293,9 +293,9 @@ namespace SelbeZo.MeshProcessing
         /// <param name="device">OpenCLデバイス</param>
         /// <param name="buildOptions">ビルドオプション</param>
         /// <param name="program">保存するプログラム</param>
-        public void SaveToCache(string kernelSource, Device device, string buildOptions, Program program)
+        public void SaveToCache(string kernelSource, Device device, string buildOptions, OpenCL.Net.Program program)
         {
-            if (program.Equals(default(Program)))
+            if (program.Equals(default(OpenCL.Net.Program)))
             {
                 return;
             }
@@ -406,7 +406,7 @@ namespace SelbeZo.MeshProcessing
         /// <param name="device">OpenCLデバイス</param>
         /// <param name="binary">プログラムのバイナリデータ</param>
         /// <returns>作成されたプログラム。失敗した場合は既定値</returns>
-        private Program CreateProgramFromBinary(Context context, Device device, byte[] binary)
+        private OpenCL.Net.Program CreateProgramFromBinary(Context context, Device device, byte[] binary)
         {
             try
             {

@@ -37,7 +37,7 @@ namespace SelbeZo
             return ("CANCEL", false);
         }
 
-        public static (string, bool) ConfirmOKCancel(string title, string msg)
+        public static (string result, bool status) ConfirmOKCancel(string title, string msg)
         {
             var result = MessageBox.Show(msg, title, MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
             if (result == DialogResult.OK)

@@ -207,5 +207,18 @@ namespace SelbeZo
         public string folderpath { get; set; }
         public string filepath { get; set; }
         public string fullpath { get; set; }
+
+        // ファイルのフルパスから各項目を作成（folderpathは監視フォルダ、省略時はファイルのフォルダ）
+        public static DownloadPath FromFile(string file, string folderpath = null)
+        {
+            return new DownloadPath
+            {
+                name = Path.GetFileNameWithoutExtension(file),
+                ext = Path.GetExtension(file).ToLower(),
+                folderpath = folderpath ?? Path.GetDirectoryName(file),
+                filepath = Path.GetDirectoryName(file),
+                fullpath = Path.GetFullPath(file)
+            };
+        }
     }
 }

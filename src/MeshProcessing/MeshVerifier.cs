@@ -37,6 +37,8 @@ namespace SelbeZo.MeshProcessing
             _verificationLog.Add("マニフォールド性チェックを開始...");
             
             ManifoldCheckResult result = new ManifoldCheckResult();
+            _nonManifoldEdges.Clear();
+            _nonManifoldVertices.Clear();
             
             // 各エッジをチェック（エッジは最大2つの三角形で共有されるべき）
             CheckEdgeManifold(result);

@@ -1040,6 +1040,14 @@ public class Mesh
         // 古い頂点からの参照を削除
         _vertices[oldVertexIndex].RemoveTriangle(triangleIndex);
 
+        // 古いエッジからの参照を削除（残るエッジはAddTriangleEdgesで再登録される）
+        for (int i = 0; i < 3; i++)
+        {
+            int edgeIndex = triangle.GetEdgeIndex(i);
+            if (edgeIndex >= 0 && edgeIndex < _edges.Count)
+                _edges[edgeIndex].RemoveTriangle(triangleIndex);
+        }
+
         // 新しい頂点に参照を追加
         _vertices[newVertexIndex].AddTriangle(triangleIndex);
 
@@ -1138,7 +1146,7 @@ public class Mesh
     /// <summary>
     /// 総合的なメッシュ修復
     /// </summary>
-    public MeshRepairResult RepairMesh(MeshRepairOptions options = null)
+    public MeshRepairResult RepairMesh(MeshOptimizationOptions options = null)
     {
         _repairer = _repairer ?? new MeshRepairer(this);
 

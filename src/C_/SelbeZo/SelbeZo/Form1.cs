@@ -519,40 +519,7 @@ namespace SelbeZo
                         // サポートされている拡張子かチェック
                         if (IsSupportedExtension(inputFile))
                         {
-                            string fileName = Path.GetFileNameWithoutExtension(inputFile);
-                            string extension = Path.GetExtension(inputFile).ToLower();
-                            string filePath = Path.GetDirectoryName(inputFile);
-                            string fullPath = Path.GetFullPath(inputFile);
-                            string outputFile = Path.GetPathRoot(Environment.SystemDirectory) + "temp\\" + fileName + extension;
-
-                            string[] CheckSupported3DExtensions = Constants.Supported3DExtensions;
-                            string[] CheckSupported2DExtensions = Constants.Supported2DExtensions;
-                            string[] CheckSupportedParasolidExtensions = Constants.ParasolidExtensions;
-
-                            // 3D中間ファイルの処理
-                            if (CheckSupported3DExtensions.Contains(extension)) // inputFileのパスにある中間ファイルにマルチ選択した中間ファイルの拡張子が含まれている（処理1）場合
-                            {
-                                string tempDirectory = Path.GetDirectoryName(outputFile);
-                                if (!string.IsNullOrEmpty(tempDirectory) && !Directory.Exists(tempDirectory))
-                                {
-                                    Directory.CreateDirectory(tempDirectory);
-                                }
-
-                                if (extension == ".stl")
-                                {
-                                    await ProcessStlFileAsync(inputFile, outputFile);
-                                }
-                                else if (CheckSupportedParasolidExtensions.Contains(extension) &&
-                                    Properties.Settings.Default.UseParaImport)
-                                PartImport.ParasolidImport(fileName, extension, filePath, fullPath); // Parasolidファイルインポート・フォーカスがあるアクティブな状態の部品エディタに中間ファイルをインポートして開く ※パーツとして(配置でも可)
-                                else if (CheckSupported3DExtensions.Contains(extension))
-                                    PartImport.PlacePart(fileName, extension, filePath, fullPath); // パーツ(STEP,IGES,STL)ファイルインポート・フォーカスがあるアクティブな状態の部品エディタに中間ファイルをインポートして開く ※パーツとして(配置でも可)
-                            }
-                            // 2Dファイルの処理
-                            else if (CheckSupported2DExtensions.Contains(extension))
-                                PartImport.OpenPart(fileName, extension, filePath, fullPath); // 単体部品(DXF, DWG)ファイルインポート・新しい部品エディタウィンドウを開く
-                            else
-                                MsgShow.Err("サポートされていないファイル形式です");
+                            await ImportFile(DownloadPath.FromFile(inputFile));
                         }
                         else
                         {
@@ -589,36 +556,49 @@ namespace SelbeZo
         {
             if (ofd.ShowDialog() == DialogResult.OK)
             {
-                string extension = Path.GetExtension(ofd.FileName).ToLower();
-                string fileName = Path.GetFileNameWithoutExtension(ofd.FileName);
-                string filePath = Path.GetDirectoryName(ofd.FileName);
-                string fullPath = Path.GetFullPath(ofd.FileName);
-
-                string[] CheckSupported3DExtensions = Constants.Supported3DExtensions;
-                string[] CheckSupported2DExtensions = Constants.Supported2DExtensions;
-                string[] CheckSupportedParasolidExtensions = Constants.ParasolidExtensions;
-                string outputFile = Path.GetPathRoot(Environment.SystemDirectory) + "temp\\" + fileName + extension;
-
-                // 3D中間ファイルの処理
-                if (CheckSupported3DExtensions.Contains(extension))
-                {
-                    // STLの場合は特別処理
-                    if (extension == ".stl")
-                    {
-                        await ProcessStlFileAsync(ofd.FileName, outputFile);
-                    }
-                    else if (CheckSupportedParasolidExtensions.Contains(extension) && Properties.Settings.Default.UseParaImport)
-                        PartImport.ParasolidImport(fileName, extension, filePath, fullPath);
-                    else if (CheckSupported3DExtensions.Contains(extension))
-                        PartImport.PlacePart(fileName, extension, filePath, fullPath);
-                }
-
-                // 2Dファイルの処理
-                else if (CheckSupported2DExtensions.Contains(extension))
-                    PartImport.OpenPart(fileName, extension, filePath, fullPath);
-                else
-                    MsgShow.Err("サポートされていないファイル形式です");
+                await ImportFile(DownloadPath.FromFile(ofd.FileName));
             }
+        }
+
+        // STL変換後の出力先フォルダ（WindowsはC:\temp\、Environment.SystemDirectoryが空のMonoでは一時フォルダ内）
+        private static string StlOutputFolder => string.IsNullOrEmpty(Environment.SystemDirectory)
+            ? Path.Combine(Path.GetTempPath(), "temp") + Path.DirectorySeparatorChar
+            : Path.GetPathRoot(Environment.SystemDirectory) + "temp\\";
+
+        /// <summary>
+        /// 拡張子に応じたインポート処理（手動インポート・D&D・自動インポート共通）
+        /// </summary>
+        internal async Task ImportFile(DownloadPath file)
+        {
+            string extension = file.ext;
+            string fileName = file.name;
+            string filePath = file.filepath;
+            string fullPath = file.fullpath;
+
+            string[] CheckSupported3DExtensions = Constants.Supported3DExtensions;
+            string[] CheckSupported2DExtensions = Constants.Supported2DExtensions;
+            string[] CheckSupportedParasolidExtensions = Constants.ParasolidExtensions;
+            string outputFile = StlOutputFolder + fileName + extension;
+
+            // 3D中間ファイルの処理
+            if (CheckSupported3DExtensions.Contains(extension))
+            {
+                // STLの場合は特別処理
+                if (extension == ".stl")
+                {
+                    await ProcessStlFileAsync(fullPath, outputFile);
+                }
+                else if (CheckSupportedParasolidExtensions.Contains(extension) && Properties.Settings.Default.UseParaImport)
+                    PartImport.ParasolidImport(fileName, extension, filePath, fullPath);
+                else if (CheckSupported3DExtensions.Contains(extension))
+                    PartImport.PlacePart(fileName, extension, filePath, fullPath);
+            }
+
+            // 2Dファイルの処理
+            else if (CheckSupported2DExtensions.Contains(extension))
+                PartImport.OpenPart(fileName, extension, filePath, fullPath);
+            else
+                MsgShow.Err("サポートされていないファイル形式です");
         }
 
         private void textBox1_TextChanged(object sender, EventArgs e)

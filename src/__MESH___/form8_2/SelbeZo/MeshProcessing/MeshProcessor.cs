@@ -134,10 +134,10 @@ namespace SelbeZo.MeshProcessing
             LogInfo($"アスペクト比 - 最小: {result.MinAspectRatio:F2}, 最大: {result.MaxAspectRatio:F2}, 平均: {result.AvgAspectRatio:F2}");
         }
 
-        public MeshProcessingResult VerifyAndRepairMesh()
+        public MeshOptimizationResult VerifyAndRepairMesh()
         {
             var stopwatch = Stopwatch.StartNew();
-            var result = new MeshProcessingResult();
+            var result = new MeshOptimizationResult();
             
             // 処理前の分析
             result.OriginalMeshAnalysis = AnalyzeMesh();
@@ -189,10 +189,10 @@ namespace SelbeZo.MeshProcessing
             }
         }
 
-        public MeshProcessingResult OptimizeMesh()
+        public MeshOptimizationResult OptimizeMesh()
         {
             var stopwatch = Stopwatch.StartNew();
-            var result = new MeshProcessingResult();
+            var result = new MeshOptimizationResult();
             
             // 処理前の分析
             result.OriginalMeshAnalysis = AnalyzeMesh();
