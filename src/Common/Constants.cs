@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 
 namespace SelbeZo
 {
@@ -12,13 +13,13 @@ namespace SelbeZo
         public static readonly string[] ParasolidExtensions = { ".x_t", ".x_b", ".xmt_txt", ".xmt_bin" };
 
         // 3D中間ファイルの拡張子（Parasolid、IGES、STEP、STL）
-        public static readonly string[] Supported3DExtensions = { ".x_t", ".x_b", ".xmt_txt", ".xmt_bin", ".igs", ".iges", ".stp", ".step", ".stl" };
+        public static readonly string[] Supported3DExtensions = ParasolidExtensions.Concat(new[] { ".igs", ".iges", ".stp", ".step", ".stl" }).ToArray();
 
         // 2D中間ファイルの拡張子（DXF、DWG）
         public static readonly string[] Supported2DExtensions = { ".dxf", ".dwg" };
 
         // 自動インポートの対象（3D、2D、ZIP）
-        public static readonly string[] SupportedExtensions = { ".x_t", ".x_b", ".xmt_txt", ".xmt_bin", ".igs", ".iges", ".stp", ".step", ".stl", ".dxf", ".dwg", ".zip" };
+        public static readonly string[] SupportedExtensions = Supported3DExtensions.Concat(Supported2DExtensions).Concat(new[] { ".zip" }).ToArray();
 
         // ブラウザのダウンロード途中ファイルの拡張子
         public static readonly string[] TempExtension = { ".crdownload", ".part", ".partial", ".download", ".tmp" };

@@ -109,11 +109,11 @@ namespace SelbeZo.MeshProcessing
                     b = temp;
                 }
 
-                int i = PositionOf(_mesh.Triangles[t1], a);
-                int j = PositionOf(_mesh.Triangles[t2], b);
                 // 向きが揃っていない組はフリップしない
                 if (!MeshRepairer.HasDirectedEdge(_mesh.Triangles[t1], a, b) || !MeshRepairer.HasDirectedEdge(_mesh.Triangles[t2], b, a))
                     continue;
+                int i = PositionOf(_mesh.Triangles[t1], a);
+                int j = PositionOf(_mesh.Triangles[t2], b);
 
                 float before = Math.Max(_mesh.Triangles[t1].CalculateAspectRatio(vertices), _mesh.Triangles[t2].CalculateAspectRatio(vertices));
                 if (before <= maxAspectRatio)
