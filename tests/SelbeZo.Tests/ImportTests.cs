@@ -24,6 +24,18 @@ namespace SelbeZo.Tests
                 Assert.Equal(new[] { "iCADがインストールされていません。" }, icad.Errors);
             }
         }
+
+        [Fact]
+        public void CleanImportTempDir_前回の一時ファイルを削除する()
+        {
+            Directory.CreateDirectory(PartImport.ImportTempDir);
+            string leftover = Path.Combine(PartImport.ImportTempDir, "leftover.icd");
+            File.WriteAllText(leftover, "old");
+
+            PartImport.CleanImportTempDir();
+
+            Assert.False(File.Exists(leftover));
+        }
     }
 
     public class PartImportTests
