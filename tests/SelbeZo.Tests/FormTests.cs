@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using SelbeZo.MeshProcessing;
 using Xunit;
@@ -11,6 +13,69 @@ namespace SelbeZo.Tests
         private static T Find<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls.Find(name, true).Single();
+        }
+
+        [Fact]
+        public void 自動インポート_有効にした監視フォルダのファイルを1回取り込み_閉じると設定を保存する()
+        {
+            using (var icad = new IcadSession())
+            Ui.Run(async () =>
+            {
+                string watched = Directory.CreateDirectory(Path.Combine(icad.Dir, "downloads")).FullName;
+                string file = Path.Combine(watched, "cover.igs");
+                var form = new Form1();
+                form.Show();
+                Find<TextBox>(form, "tbPath").Text = watched;
+                Find<CheckBox>(form, "CBimportvalid").Checked = true;
+
+                File.WriteAllText(file, "IGES");
+                for (int i = 0; i < 50 && !icad.Output.Contains("sxnet: put"); i++)
+                    await Task.Delay(100);
+                await Task.Delay(500);
+                form.Close();
+
+                Assert.Single(icad.Output.Split('\n'), l => l.StartsWith($"sxnet: put {file}"));
+                Properties.Settings.Default.Reload();
+                Assert.Equal(watched, Properties.Settings.Default.SaveTbPath);
+                Assert.True(Properties.Settings.Default.SaveCBimportvalid);
+
+                // 後のテストに監視を残さない
+                Form1.fileSystemWatcher1.EnableRaisingEvents = false;
+                Properties.Settings.Default.SaveCBimportvalid = false;
+                Properties.Settings.Default.Save();
+            });
+        }
+
+        [Fact]
+        public void ドロップエリアに落としたファイルを手動インポートと同じく取り込む()
+        {
+            using (var icad = new IcadSession())
+            Ui.Run(() =>
+            {
+                string file = icad.File("dropped.stp");
+                var form = new Form1();
+                form.Show();
+                var dropArea = Find<TextBox>(form, "textBox1");
+                var drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
+                typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dropArea, new object[] { drop });
+                form.Close();
+
+                Assert.Contains($"sxnet: put {file} -> MAIN", icad.Output);
+            });
+        }
+
+        [Fact]
+        public void 常に手前に表示をチェックするとTopMostになる()
+        {
+            using (new IcadSession())
+            Ui.Run(() =>
+            {
+                var form = new Form1();
+                form.Show();
+                Find<CheckBox>(form, "alwaysOnTopCheckBox").Checked = true;
+                Assert.True(form.TopMost);
+                form.Close();
+            });
         }
 
         [Fact]
