@@ -214,6 +214,7 @@ namespace SelbeZo.MeshProcessing
             double originalVolume = MeshRepairer.SignedVolume(_mesh, liveTriangles);
             bool keepVolume = preserveVolume && closed && Math.Abs(originalVolume) > 1e-12;
             var moved = new HashSet<int>();
+            var used = liveTriangles.SelectMany(t => new[] { _mesh.Triangles[t].GetVertexIndex(0), _mesh.Triangles[t].GetVertexIndex(1), _mesh.Triangles[t].GetVertexIndex(2) }).Distinct().ToList();
 
             for (int iter = 0; iter < iterations; iter++)
             {
@@ -262,7 +263,6 @@ namespace SelbeZo.MeshProcessing
                     if (volume * originalVolume > 0)
                     {
                         float scale = (float)Math.Pow(originalVolume / volume, 1.0 / 3.0);
-                        var used = liveTriangles.SelectMany(t => new[] { _mesh.Triangles[t].GetVertexIndex(0), _mesh.Triangles[t].GetVertexIndex(1), _mesh.Triangles[t].GetVertexIndex(2) }).Distinct().ToList();
                         Vector3 centroid = Vector3.Zero;
                         foreach (int v in used)
                             centroid += _mesh.Vertices[v].Position;
