@@ -167,7 +167,7 @@ namespace SelbeZo.MeshProcessing
             _verificationLog.Add("穴検出を開始...");
             
             HoleDetectionResult result = new HoleDetectionResult();
-            _holes.Clear();
+            _holes = new List<HoleBoundary>(); // 前回返した結果は書き換えない
             
             // 境界エッジ（三角形が1つしかないエッジ）を取得
             var boundaryEdgeIndices = _mesh.GetBoundaryEdges();

@@ -73,7 +73,9 @@ namespace SelbeZo.Tests
 
             var tooSmall = Mesh.FromStlData(openBox);
             Assert.Equal(0, tooSmall.RepairHoles(3));
-            Assert.Single(tooSmall.DetectHoles());
+            var holes = tooSmall.DetectHoles();
+            Assert.False(tooSmall.CheckClosed());
+            Assert.Single(holes); // 次の検出で前回の結果が消えない
 
             var mesh = Mesh.FromStlData(openBox);
             Assert.Equal(1, mesh.RepairHoles(4));
