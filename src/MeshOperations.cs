@@ -364,8 +364,8 @@ namespace SelbeZo.MeshProcessing
                     _cacheLock.EnterWriteLock();
                     try
                     {
-                        // ソースコードをバイナリデータとして保存
-                        var sourceBytes = System.Text.Encoding.UTF8.GetBytes(kernelSource);
+                        // ディスクキャッシュと同じ形式（見出し付きのソースコード）をバイナリデータとして保存
+                        var sourceBytes = File.ReadAllBytes(cacheFilePath);
                         _memoryCache[cacheKey] = new CacheEntry
                         {
                             Binary = sourceBytes, // 実際のバイナリではなくソースコードを保存

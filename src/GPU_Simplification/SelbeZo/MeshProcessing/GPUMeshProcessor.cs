@@ -1272,6 +1272,12 @@ __kernel void detectDegenerateTriangles(
                 // コンテキストの解放
                 try { Cl.ReleaseContext(_context); } catch (Exception) { }
                 
+                // 解放済みのハンドルを二重に解放しないよう既定値に戻す
+                _laplacianSmoothingKernel = _calculateCentroidKernel = _calculateVolumeKernel = _contractEdgeCandidatesKernel = _detectDegenerateTrianglesKernel = default;
+                _program = default;
+                _queue = default;
+                _context = default;
+                
                 _initialized = false;
                 _deviceInitialized = false;
             }
