@@ -181,7 +181,7 @@ namespace SelbeZo.MeshProcessing
 
             // 正三角形の場合のアスペクト比は1.0
             // それより大きくなると品質が悪い
-            float aspectRatio = (perimeter * perimeter) / (4.0f * (float)Math.Sqrt(3) * areaLength);
+            float aspectRatio = (perimeter * perimeter) / (12.0f * (float)Math.Sqrt(3) * areaLength);
 
             // 数値的安定性をチェック（NaNやInfinityを防ぐ）
             if (float.IsNaN(aspectRatio) || float.IsInfinity(aspectRatio))
@@ -189,10 +189,10 @@ namespace SelbeZo.MeshProcessing
                 return float.MaxValue;
             }
 
-            // 極端に小さい値を防ぐ
+            // 極端に小さい値を防ぐ（1.0を下回るのは正三角形の丸め誤差）
             if (aspectRatio < 1.0f)
             {
-                return float.MaxValue;
+                return 1.0f;
             }
 
             return aspectRatio;

@@ -129,6 +129,60 @@ namespace SelbeZo.Tests
             Assert.True(mesh.CheckNormalConsistency());
             Assert.All(mesh.Triangles, t => Assert.True(t.Normal.Z > 0.99f));
             Assert.Equal(0, mesh.ImproveTriangleQuality(100f));
+
+            // 正三角形のアスペクト比は向きによらず1.0
+            Vector3 P(double degrees) => new Vector3((float)Math.Cos(degrees * Math.PI / 180), (float)Math.Sin(degrees * Math.PI / 180), 0);
+            Assert.Equal(1f, WorstAspectRatio(Mesh.FromStlData(new List<StlTriangle> { Shapes.Tri(P(7), P(127), P(247)) })), 3);
+        }
+
+        [Fact]
+        public void OptimizeMesh_SetOptionの指定を設定より優先する()
+        {
+            var settings = Properties.Settings.Default;
+            settings.ApplySmoothing = false;
+            settings.ApplySimplification = true;
+            var mesh = Mesh.FromStlData(Shapes.Sphere(2, 10, 0.5f));
+            int before = Shapes.LiveTriangles(mesh);
+            double noise = RadiusDeviation(mesh);
+
+            var processor = new MeshProcessor(mesh);
+            processor.SetOption("ApplySmoothing", true);
+            processor.SetOption("SimplifyMesh", false);
+            var result = processor.OptimizeMesh();
+            settings.Reload();
+
+            Assert.True(result.SmoothingPerformed);
+            Assert.False(result.SimplificationPerformed);
+            Assert.True(RadiusDeviation(mesh) < noise);
+            Assert.Equal(before, Shapes.LiveTriangles(mesh));
+        }
+
+        [Fact]
+        public void 空間インデックス_構築_追加_移動した頂点を近傍検索で見つける()
+        {
+            var vertices = Shapes.Sphere(1).SelectMany(t => t.Vertices).Distinct().Select(p => new Vertex(p)).ToList();
+            var built = new SpatialIndex();
+            built.Build(vertices);
+            var added = new SpatialIndex();
+            for (int i = 0; i < vertices.Count; i++)
+            {
+                added.AddVertex(vertices[i], i); // 最小座標が順に広がる
+            }
+            Assert.All(Enumerable.Range(0, vertices.Count), i =>
+            {
+                Assert.Equal(i, built.FindNearestVertex(vertices[i].Position));
+                Assert.Equal(i, added.FindNearestVertex(vertices[i].Position));
+            });
+
+            // 読み込んだメッシュの頂点を動かしてバウンディングボックスを更新
+            var mesh = Mesh.FromStlData(Shapes.Cube());
+            int corner = mesh.FindNearestVertex(Vector3.UnitX);
+            Assert.Equal(Vector3.UnitX, mesh.Vertices[corner].Position);
+            int moved = mesh.FindNearestVertex(Vector3.One);
+            mesh.UpdateVertexPosition(moved, new Vector3(3));
+            mesh.RecalculateBoundingBox();
+            Assert.Equal(corner, mesh.FindNearestVertex(Vector3.UnitX));
+            Assert.Equal(new[] { moved }, mesh.FindVerticesInRadius(new Vector3(3), 0.1f));
         }
 
         private static float WorstAspectRatio(Mesh mesh)

@@ -202,14 +202,13 @@ namespace SelbeZo.MeshProcessing
             }
 
             _boundingBox = new BoundingBox(min, max);
+            _isInitialized = true;
 
             // グリッドセルに頂点を割り当て
             for (int i = 0; i < vertices.Count; i++)
             {
                 AddVertexToGrid(vertices[i].Position, i);
             }
-
-            _isInitialized = true;
         }
 
         public void AddVertex(Vertex vertex, int index)
@@ -240,13 +239,18 @@ namespace SelbeZo.MeshProcessing
                     vertex.Position.Z < _boundingBox.Min.Z || vertex.Position.X > _boundingBox.Max.X ||
                     vertex.Position.Y > _boundingBox.Max.Y || vertex.Position.Z > _boundingBox.Max.Z)
                 {
-                    // 境界ボックスを拡張
-                    _boundingBox = new BoundingBox(
+                    // 境界ボックスを拡張（既存の頂点もセルに登録し直す）
+                    UpdateBounds(
                         Vector3.Min(_boundingBox.Min, vertex.Position),
                         Vector3.Max(_boundingBox.Max, vertex.Position)
                     );
                 }
             }
+
+            // 検索用の頂点リストにも登録（インデックスを合わせる）
+            _vertices ??= new List<Vertex>();
+            while (_vertices.Count <= index) _vertices.Add(null);
+            _vertices[index] = vertex;
 
             AddVertexToGrid(vertex.Position, index);
         }
@@ -439,6 +443,13 @@ namespace SelbeZo.MeshProcessing
                     size.Y > 0.0001f ? _gridSize / size.Y : 10000f,
                     size.Z > 0.0001f ? _gridSize / size.Z : 10000f
                 );
+            }
+
+            // 新しいセル割り当てで既存の頂点を登録し直す
+            _grid.Clear();
+            for (int i = 0; i < (_vertices?.Count ?? 0); i++)
+            {
+                if (_vertices[i] != null) AddVertexToGrid(_vertices[i].Position, i);
             }
         }
     }

@@ -202,7 +202,7 @@ namespace SelbeZo.MeshProcessing
                 LogInfo("メッシュ最適化を開始します...");
                 
                 // ラプラシアンスムージング
-                if (GetOption<bool>("ApplySmoothing", false))
+                if (GetOption<bool>("ApplySmoothing", Properties.Settings.Default.ApplySmoothing))
                 {
                     int iterations = GetOption<int>("SmoothingIterations", 1);
                     float lambda = GetOption<float>("SmoothingLambda", 0.5f);
@@ -211,7 +211,7 @@ namespace SelbeZo.MeshProcessing
                 }
                 
                 // メッシュ簡略化
-                if (GetOption<bool>("SimplifyMesh", false))
+                if (GetOption<bool>("SimplifyMesh", Properties.Settings.Default.ApplySimplification))
                 {
                     float reduction = GetOption<float>("SimplificationRatio", 0.5f);
                     float maxError = GetOption<float>("MaxSimplificationError", 0.01f);
@@ -230,17 +230,17 @@ namespace SelbeZo.MeshProcessing
                 var options = new MeshOptimizationOptions
                 {
                     // スムージング設定
-                    ApplySmoothing = Properties.Settings.Default.ApplySmoothing,
+                    ApplySmoothing = GetOption<bool>("ApplySmoothing", Properties.Settings.Default.ApplySmoothing),
                     SmoothingIterations = int.TryParse(Properties.Settings.Default.SmoothingIterations, out var smoothingIterations) 
                         ? smoothingIterations : 1,
-                    SmoothingLambda = float.TryParse(Properties.Settings.Default.SmoothingLambda, out var smoothingLambda) 
-                        ? smoothingLambda : 0.5f,
+                    SmoothingLambda = GetOption<float>("SmoothingLambda", float.TryParse(Properties.Settings.Default.SmoothingLambda, out var smoothingLambda) 
+                        ? smoothingLambda : 0.5f),
                     PreserveVolume = Properties.Settings.Default.PreserveVolume,
                     
                     // 簡略化設定
-                    SimplifyMesh = Properties.Settings.Default.ApplySimplification,
-                    TargetReduction = float.TryParse(Properties.Settings.Default.SimplificationRatio, out var simplificationRatio) 
-                        ? simplificationRatio : 0.5f,
+                    SimplifyMesh = GetOption<bool>("SimplifyMesh", Properties.Settings.Default.ApplySimplification),
+                    TargetReduction = GetOption<float>("SimplificationRatio", float.TryParse(Properties.Settings.Default.SimplificationRatio, out var simplificationRatio) 
+                        ? simplificationRatio : 0.5f),
                     MaxSimplificationError = GetOption<float>("MaxSimplificationError", 0.01f),
                     
                     // 三角形品質改善設定
