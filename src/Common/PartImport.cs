@@ -6,7 +6,7 @@ namespace SelbeZo
 {
     class PartImport
     {
-        // 一時コピー先（%TEMP%\ATimportTmp）。import/open共通。残留ファイル判定（Phase A）でもアプリ側から参照する。
+        // 一時コピー先（%TEMP%\ATimportTmp）。import/open共通。残留ファイル判定でもアプリ側から参照する。
         internal static string ImportTempDir
         {
             get { return Path.GetTempPath().TrimEnd('\\') + Constants.TempFolderName; }
@@ -29,7 +29,7 @@ namespace SelbeZo
             string strGetFilepath, string strGetFullpath)
         {
             try {
-                // Phase A 共有前提条件: 図面が未保存だと相対.ICDパスが壊れて .prj/.log 残骸になるため、必須化
+                // 前提条件: 図面が未保存だと相対.ICDパスが壊れて .prj/.log 残骸になるため、必須化
                 var preCheckModel = SxModel.getActive();
                 if (preCheckModel != null && string.IsNullOrEmpty(preCheckModel.getInf().path))
                 {
@@ -62,7 +62,7 @@ namespace SelbeZo
                 var newModel = SxModel.getActive();
                 var modelName = newModel.getInf().name;
 
-                // Phase A: iCAD内部の%TEMP%\...\ATimport一時参照から脱却するため、一時保存してから開く
+                // iCAD内部の%TEMP%\...\ATimport一時参照から脱却するため、一時保存してから開く
                 string tmpDir = ImportTempDir;
                 Directory.CreateDirectory(tmpDir);
                 newModel.save(tmpDir, "", "", 0, 0);

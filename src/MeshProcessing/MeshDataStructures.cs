@@ -5,8 +5,6 @@ using System.Numerics;
 
 namespace SelbeZo.MeshProcessing
 {
-    // 2. データ構造の最適化
-    // 2.1 メッシュ表現の最適化
     public class Edge
     {
         public int VertexIndex1 { get; }
@@ -104,7 +102,6 @@ namespace SelbeZo.MeshProcessing
         }
     }
 
-    // 2.2 空間分割構造
     public struct BoundingBox
     {
         public Vector3 Min { get; }
