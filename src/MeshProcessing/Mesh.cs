@@ -1008,19 +1008,16 @@ public class Mesh
         if (vertexIndex < 0 || vertexIndex >= _vertices.Count)
             return -1;   // 無効
 
+        var sourceVertex = _vertices[vertexIndex];
 
-        int _dVertexIndex;
+        var newVertex = new Vertex(sourceVertex.Position);
+        newVertex.Normal = sourceVertex.Normal;
 
-        var SourceVertex = _vertices[vertexIndex];
-
-        var newVertex = new Vertex(SourceVertex.Position);
-        newVertex.Normal = SourceVertex.Normal;
-
-        // 新しい頂点をリストに追加するという処理
-        _dVertexIndex = _vertices.Count;
+        // 新しい頂点をリストに追加
+        int newVertexIndex = _vertices.Count;
         _vertices.Add(newVertex);
 
-        return _dVertexIndex;
+        return newVertexIndex;
     }
 
 

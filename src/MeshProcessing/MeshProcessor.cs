@@ -319,10 +319,10 @@ namespace SelbeZo.MeshProcessing
                 // 通常のメッシュ最適化を実行
                 LogInfo("メッシュ最適化処理を実行中...");
                 
-                var gpuOptimizationResult = _mesh.OptimizeMesh(options);
+                var meshOptimizationResult = _mesh.OptimizeMesh(options);
                 
-                LogInfo($"メッシュ最適化が完了しました: {gpuOptimizationResult.OriginalTriangleCount}→{gpuOptimizationResult.OptimizedTriangleCount}三角形");
-                foreach (string logEntry in gpuOptimizationResult.OptimizationLog)
+                LogInfo($"メッシュ最適化が完了しました: {meshOptimizationResult.OriginalTriangleCount}→{meshOptimizationResult.OptimizedTriangleCount}三角形");
+                foreach (string logEntry in meshOptimizationResult.OptimizationLog)
                 {
                     LogInfo(logEntry);
                 }
