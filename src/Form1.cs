@@ -306,8 +306,8 @@ namespace SelbeZo
 
         private void Form1_Load(object sender, EventArgs e)
         {
-            string Version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            label1.Text = "ver. " + Version.ToString();
+            string version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+            label1.Text = "ver. " + version;
 
             // 最後に実行したフォルダ名を、アプリケーション設定から読み込みます。
             // まだ設定がない場合、ダウンロードフォルダ(%UserProfile%\Downloads)を読み込みます。
@@ -575,27 +575,24 @@ namespace SelbeZo
             string filePath = file.filepath;
             string fullPath = file.fullpath;
 
-            string[] CheckSupported3DExtensions = Constants.Supported3DExtensions;
-            string[] CheckSupported2DExtensions = Constants.Supported2DExtensions;
-            string[] CheckSupportedParasolidExtensions = Constants.ParasolidExtensions;
             string outputFile = StlOutputFolder + fileName + extension;
 
             // 3D中間ファイルの処理
-            if (CheckSupported3DExtensions.Contains(extension))
+            if (Constants.Supported3DExtensions.Contains(extension))
             {
                 // STLの場合は特別処理
                 if (extension == ".stl")
                 {
                     await ProcessStlFileAsync(fullPath, outputFile);
                 }
-                else if (CheckSupportedParasolidExtensions.Contains(extension) && Properties.Settings.Default.UseParaImport)
+                else if (Constants.ParasolidExtensions.Contains(extension) && Properties.Settings.Default.UseParaImport)
                     PartImport.ParasolidImport(fileName, extension, filePath, fullPath);
-                else if (CheckSupported3DExtensions.Contains(extension))
+                else if (Constants.Supported3DExtensions.Contains(extension))
                     PartImport.PlacePart(fileName, extension, filePath, fullPath);
             }
 
             // 2Dファイルの処理
-            else if (CheckSupported2DExtensions.Contains(extension))
+            else if (Constants.Supported2DExtensions.Contains(extension))
                 PartImport.OpenPart(fileName, extension, filePath, fullPath);
             else
                 MsgShow.Err("サポートされていないファイル形式です");
@@ -707,12 +704,6 @@ namespace SelbeZo
                             processor.SetOption("SmoothingAlgorithm", Properties.Settings.Default.SmoothingAlgorithm); // 選択されたアルゴリズムを適用
                             processor.OptimizeMesh();
 
-                            // 処理ログを取得
-                            var log = processor.GetProcessingLog();
-                            foreach (var entry in log)
-                            {
-                            }
-
                             // 最適化したメッシュを保存
                             Console.WriteLine("最適化したメッシュを保存中...");
                             try
@@ -786,12 +777,6 @@ namespace SelbeZo
                                 {
                                     Console.WriteLine($"改良版メッシュ簡略化を開始します: 削減率={reductionRatio}, 最大誤差={maxError}");
                                     reduction = optimizer.SimplifyMeshEnhanced(reductionRatio, maxError, preserveBoundary);
-                                }
-
-                                // 処理ログを取得
-                                var log = optimizer.GetOptimizationLog();
-                                foreach (var entry in log)
-                                {
                                 }
 
                                 Console.WriteLine($"メッシュ簡略化完了: {reduction}個の三角形を削除しました");
@@ -929,7 +914,7 @@ namespace SelbeZo
                     output += $"{logEntry}\n";
                 }
 
-                return output.ToString();
+                return output;
             }
             catch (Exception ex)
             {
@@ -1009,7 +994,7 @@ namespace SelbeZo
             {
                 output += "⚠\uFE0F メッシュに問題が見つかりました。修復が必要かもしれません。\n";
             }
-            return output.ToString();
+            return output;
         }
 
         /// <summary>

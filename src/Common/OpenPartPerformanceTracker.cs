@@ -42,11 +42,6 @@ namespace SelbeZo
             {
                 _recentPerformanceData.RemoveAt(_recentPerformanceData.Count - 1);
             }
-
-            for (int i = 0; i < _recentPerformanceData.Count; i++)
-            {
-                var item = _recentPerformanceData[i];
-            }
         }
 
         // 処理時間の予測を計算
@@ -89,7 +84,7 @@ namespace SelbeZo
                 var result = estimatedSeconds / totalWeight;
 
                 // ポリゴン数によるスケーリング係数を追加
-                double triangleScaleFactor = (double)triangleCount / _recentPerformanceData.Average(d => d.TriangleCount);
+                double triangleScaleFactor = triangleCount / _recentPerformanceData.Average(d => d.TriangleCount);
                 // 極端にスケールしないように調整
                 if (triangleScaleFactor > 2)
                     triangleScaleFactor = 1 + Math.Log10(triangleScaleFactor);

@@ -319,8 +319,7 @@ namespace SelbeZo.MeshProcessing
                     }
                     
                     binarySizes = new IntPtr[1];
-                    IntPtr dummy = sizesBuffer.CastTo<IntPtr>();
-                    binarySizes[0] = dummy;
+                    binarySizes[0] = sizesBuffer.CastTo<IntPtr>();
                     
                     if (binarySizes[0] == IntPtr.Zero || binarySizes[0].ToInt64() <= 0)
                     {
@@ -506,7 +505,7 @@ namespace SelbeZo.MeshProcessing
             {
                 return new CacheMetadata
                 {
-                    CreatedAt = DateTime.Now.AddDays(-30) // 古いキャッシュとして扱う
+                    CreatedAt = DateTime.Now - CacheExpiration // 古いキャッシュとして扱う
                 };
             }
             

@@ -340,9 +340,6 @@ namespace SelbeZo.MeshProcessing
                 LogError($"メッシュ最適化中にエラーが発生しました: {ex.Message}");
                 throw;
             }
-            finally
-            {
-            }
         }
         
         /// <summary>

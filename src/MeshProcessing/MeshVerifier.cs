@@ -228,9 +228,6 @@ namespace SelbeZo.MeshProcessing
             int currentVertex = startEdge.VertexIndex1;
             int nextVertex = startEdge.VertexIndex2;
             
-            var triangle = _mesh.Triangles[startEdge.TriangleIndices[0]];
-            // 省略：この情報は今回は使用しない
-            
             hole.VertexIndices.Add(currentVertex);
             
             // 周囲長の初期値
