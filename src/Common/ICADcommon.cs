@@ -26,7 +26,7 @@ namespace SelbeZo
             else
             {
                 WriteLog("GetEnvi: 環境変数ICADDIR取得成功 - " + envi);
-                return envi.ToString();
+                return envi;
             }
         }
         

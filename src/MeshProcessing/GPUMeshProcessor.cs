@@ -993,8 +993,7 @@ __kernel void detectDegenerateTriangles(
                 }
             }
             
-            string final = combinedSource.ToString();
-            return final;
+            return combinedSource.ToString();
         }
         
         /// <summary>
