@@ -363,7 +363,7 @@ namespace SelbeZo
             // ファイル監視コントロールで捕捉するイベント（ファイル変更が起こったときの動作）にメソッドを追加
             fileSystemWatcher1.Renamed += rfseHandler;
 
-            CBimportvalid.Checked = Properties.Settings.Default.SaveCBimportvalid; // アプリケーション設定から $フォームが最後に有効化(チェックした状態のとき) にチェックをつける
+            CBimportvalid.Checked = Properties.Settings.Default.SaveCBimportvalid; // アプリケーション設定から フォームが最後に有効化(チェックした状態のとき) にチェックをつける
         }
 
         // サポートされている拡張子かどうかを判定するメソッド
@@ -373,7 +373,7 @@ namespace SelbeZo
             return Constants.SupportedExtensions.Contains(extension);
         }
 
-        // ファイル監視オブジェクト(これ書かないと$のイベントハンドラがメソッド呼び出しのみの時点でdisposedできるとコンパイラが認識し最適化、本来のプロジェクトの動作をしなくなります)
+        // ファイル監視オブジェクト(これ書かないとイベントハンドラがメソッド呼び出しのみの時点でdisposedできるとコンパイラが認識し最適化、本来のプロジェクトの動作をしなくなります)
         public static FileSystemWatcher fileSystemWatcher1 = new FileSystemWatcher();
 
         // 一時ファイル検出メソッドを追加
@@ -439,7 +439,7 @@ namespace SelbeZo
             fbd.ShowNewFolderButton = false; // 新規フォルダボタン無効化
             DialogResult result = fbd.ShowDialog();
 
-            // フォルダ選択ダイアログがOKで閉じたら$を反映
+            // フォルダ選択ダイアログがOKで閉じたら選択したフォルダを反映
             if (result == DialogResult.OK)
             {
                 string pathString = fbd.SelectedPath;
