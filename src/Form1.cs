@@ -397,6 +397,10 @@ namespace SelbeZo
             {
                 return true; // アクセスできなかったらロックされている
             }
+            catch (UnauthorizedAccessException)
+            {
+                return false; // 読み取り専用・フォルダなどアクセス権の問題はロックではない
+            }
         }
 
         // ファイルサイズの変化を監視して、まだダウンロード中かどうかを判定
@@ -617,6 +621,10 @@ namespace SelbeZo
                     TimeSpan estimatedTime = OpenPartPerformanceTracker.EstimateProcessingTime(triangleCount, fileSize);
                     string timeEstimate = OpenPartPerformanceTracker.FormatEstimatedTime(estimatedTime);
                 }
+
+                // 前回のBackgroundWorkerが終了処理中（完了・キャンセル済み）なら、終わるのを待つ
+                while (backgroundWorker.IsBusy && (progressValue >= 6 || backgroundWorker.CancellationPending))
+                    await Task.Delay(100);
 
                 // BackgroundWorkerが動作していなければ開始
                 if (!backgroundWorker.IsBusy)
