@@ -58,6 +58,9 @@ namespace SelbeZo
                     foreach (var entry in archive.Entries.Where(entry => entry.Name != ""))
                     {
                         string file = Path.Combine(extractFolder, entry.Name);
+                        // 別のフォルダにある同名のファイルは番号を付けて、先のファイルを上書きしない
+                        for (int n = 2; extracted.Contains(file, StringComparer.OrdinalIgnoreCase); n++)
+                            file = Path.Combine(extractFolder, $"{Path.GetFileNameWithoutExtension(entry.Name)}_{n}{Path.GetExtension(entry.Name)}");
                         entry.ExtractToFile(file, true);
                         extracted.Add(file);
                     }
