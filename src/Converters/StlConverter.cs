@@ -96,7 +96,7 @@ namespace SelbeZo
                             nx = ny = nz = 0.0f;
                         }
 
-                        writer.WriteLine($"  facet normal {nx} {ny} {nz}");
+                        writer.WriteLine(FormattableString.Invariant($"  facet normal {nx} {ny} {nz}"));
                         writer.WriteLine("    outer loop");
 
                         // 3つの頂点
@@ -113,7 +113,7 @@ namespace SelbeZo
                                 throw new InvalidDataException($"三角形 {i + 1} の頂点 {j + 1} に無効な座標値が含まれています。");
                             }
 
-                            writer.WriteLine($"      vertex {x} {y} {z}");
+                            writer.WriteLine(FormattableString.Invariant($"      vertex {x} {y} {z}"));
                         }
 
                         writer.WriteLine("    endloop");
@@ -162,8 +162,8 @@ namespace SelbeZo
                     // ファイルサイズの期待値計算
                     long expectedSize = 84 + (triangleCount * 50);
 
-                    // サイズが一致すればバイナリSTL
-                    return fileInfo.Length == expectedSize;
+                    // サイズが期待値以上ならバイナリSTL（末尾の余分なバイトは許容）
+                    return fileInfo.Length >= expectedSize;
                 }
             }
             catch
