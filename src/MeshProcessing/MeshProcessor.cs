@@ -581,7 +581,7 @@ namespace SelbeZo.MeshProcessing
             catch (Exception ex)
             {
                 LogError($"メッシュ簡略化中にエラーが発生しました: {ex.Message}");
-                return 0;
+                throw;
             }
         }
         
@@ -1051,7 +1051,8 @@ namespace SelbeZo.MeshProcessing
                     int flippedEdges = ImproveTriangleQuality(options.MaxAspectRatio);
                     
                     result.QualityImprovementPerformed = true;
-                    result.QualityImprovementRatio = (float)flippedEdges / _mesh.Triangles.Count;
+                    int activeTriangleCount = _mesh.Triangles.Count(t => !t.IsRemoved);
+                    result.QualityImprovementRatio = activeTriangleCount > 0 ? (float)flippedEdges / activeTriangleCount : 0;
                     result.FlippedEdges = flippedEdges;
                     
                     LogInfo($"品質改善結果: {flippedEdges}個の三角形を改善");
