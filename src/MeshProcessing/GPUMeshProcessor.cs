@@ -387,6 +387,7 @@ __kernel void detectDegenerateTriangles(
                     // 次に一時ファイル経由でコンパイルを試みる
                     if (!CompileKernelFromFile(combinedSource, buildOptions))
                     {
+                        CleanupOpenCL();
                         return false;
                     }
                 }
@@ -405,6 +406,7 @@ __kernel void detectDegenerateTriangles(
                     {
                         if (!CompileKernelFromFile(combinedSource, buildOptions))
                         {
+                            CleanupOpenCL();
                             return false;
                         }
                     }
@@ -792,7 +794,7 @@ __kernel void detectDegenerateTriangles(
             catch (Exception ex)
             {
                 Console.WriteLine($"メッシュ体積計算中にエラーが発生しました: {ex.Message}");
-                return 0.0f;
+                throw;
             }
         }
         
@@ -822,29 +824,31 @@ __kernel void detectDegenerateTriangles(
                 // GPUバッファを準備
                 ErrorCode error;
                 
-                // 頂点位置バッファ
-                IMem positionBuffer = Cl.CreateBuffer(_context, 
-                    MemFlags.ReadOnly, 
-                    vertexCount * Marshal.SizeOf<Vector4>(), 
-                    out error);
-                OpenCLErrorHandler(error, "頂点バッファの作成に失敗しました");
-                
-                // 三角形インデックスバッファ
-                IMem triangleBuffer = Cl.CreateBuffer(_context, 
-                    MemFlags.ReadOnly, 
-                    triangleCount * 3 * sizeof(int), 
-                    out error);
-                OpenCLErrorHandler(error, "三角形インデックスバッファの作成に失敗しました");
-                
-                // 削除対象フラグバッファ（出力）
-                IMem flagsBuffer = Cl.CreateBuffer(_context, 
-                    MemFlags.WriteOnly, 
-                    triangleCount * sizeof(int), 
-                    out error);
-                OpenCLErrorHandler(error, "縮退三角形フラグバッファの作成に失敗しました");
-                
+                // 作成途中で失敗しても、作成済みのバッファを解放する
+                IMem positionBuffer = null, triangleBuffer = null, flagsBuffer = null;
                 try
                 {
+                    // 頂点位置バッファ
+                    positionBuffer = Cl.CreateBuffer(_context, 
+                        MemFlags.ReadOnly, 
+                        vertexCount * Marshal.SizeOf<Vector4>(), 
+                        out error);
+                    OpenCLErrorHandler(error, "頂点バッファの作成に失敗しました");
+                
+                    // 三角形インデックスバッファ
+                    triangleBuffer = Cl.CreateBuffer(_context, 
+                        MemFlags.ReadOnly, 
+                        triangleCount * 3 * sizeof(int), 
+                        out error);
+                    OpenCLErrorHandler(error, "三角形インデックスバッファの作成に失敗しました");
+                
+                    // 削除対象フラグバッファ（出力）
+                    flagsBuffer = Cl.CreateBuffer(_context, 
+                        MemFlags.WriteOnly, 
+                        triangleCount * sizeof(int), 
+                        out error);
+                    OpenCLErrorHandler(error, "縮退三角形フラグバッファの作成に失敗しました");
+                
                     // データをGPUにコピー
                     Vector4[] gpuPositions = new Vector4[vertexCount];
                     for (int i = 0; i < vertexCount; i++)
@@ -858,6 +862,7 @@ __kernel void detectDegenerateTriangles(
                         IntPtr.Zero, new IntPtr(vertexCount * Marshal.SizeOf<Vector4>()), 
                         gpuPositions, 0, null, out clEvent);
                     OpenCLErrorHandler(error, "頂点データの転送に失敗しました");
+                    Cl.ReleaseEvent(clEvent);
                     
                     // 三角形インデックスデータをGPUに転送
                     int[] triangleIndices = new int[triangleCount * 3];
@@ -883,6 +888,7 @@ __kernel void detectDegenerateTriangles(
                         IntPtr.Zero, new IntPtr(triangleCount * 3 * sizeof(int)), 
                         triangleIndices, 0, null, out clEvent);
                     OpenCLErrorHandler(error, "三角形インデックスデータの転送に失敗しました");
+                    Cl.ReleaseEvent(clEvent);
                     
                     // フラグ配列を初期化してGPUに転送
                     int[] flags = new int[triangleCount];
@@ -891,6 +897,7 @@ __kernel void detectDegenerateTriangles(
                         IntPtr.Zero, new IntPtr(triangleCount * sizeof(int)), 
                         flags, 0, null, out clEvent);
                     OpenCLErrorHandler(error, "縮退三角形フラグの初期化に失敗しました");
+                    Cl.ReleaseEvent(clEvent);
                     
                     // カーネル引数を設定
                     error = Cl.SetKernelArg(_detectDegenerateTrianglesKernel, 0, positionBuffer);
@@ -914,12 +921,14 @@ __kernel void detectDegenerateTriangles(
                     error = Cl.EnqueueNDRangeKernel(_queue, _detectDegenerateTrianglesKernel, 1, null, 
                         globalWorkSize, null, 0, null, out clEvent);
                     OpenCLErrorHandler(error, "detectDegenerateTrianglesカーネルの実行に失敗しました");
+                    Cl.ReleaseEvent(clEvent);
                     
                     // 結果をホストにコピー
                     error = Cl.EnqueueReadBuffer(_queue, flagsBuffer, Bool.True, 
                         IntPtr.Zero, new IntPtr(triangleCount * sizeof(int)), 
                         flags, 0, null, out clEvent);
                     OpenCLErrorHandler(error, "縮退三角形フラグの読み取りに失敗しました");
+                    Cl.ReleaseEvent(clEvent);
                     
                     // 結果を処理
                     var trianglesToRemove = new List<int>();
@@ -943,9 +952,9 @@ __kernel void detectDegenerateTriangles(
                 finally
                 {
                     // GPUリソースの解放
-                    Cl.ReleaseMemObject(positionBuffer);
-                    Cl.ReleaseMemObject(triangleBuffer);
-                    Cl.ReleaseMemObject(flagsBuffer);
+                    if (positionBuffer != null) Cl.ReleaseMemObject(positionBuffer);
+                    if (triangleBuffer != null) Cl.ReleaseMemObject(triangleBuffer);
+                    if (flagsBuffer != null) Cl.ReleaseMemObject(flagsBuffer);
                 }
             }
             catch (Exception)
@@ -1075,8 +1084,9 @@ __kernel void detectDegenerateTriangles(
             // エラーログをファイルに書き込む（コンソールには表示しない）
             File.WriteAllText(Path.Combine(tempDir, "OpenCL_build_error.log"), buildLog, Encoding.UTF8);
             
-            // 失敗した場合はリソースを解放
-            CleanupOpenCL();
+            // 失敗した場合はプログラムを解放（コンテキストとキューは次のコンパイルで使う）
+            try { Cl.ReleaseProgram(_program); } catch (Exception) { }
+            _program = default;
         }
 
         private bool CompileKernelFromFile(string kernelSource, string buildOptions) {
@@ -1226,8 +1236,8 @@ __kernel void detectDegenerateTriangles(
             }
             catch (Exception)
             {
-                // エラーログを出力せず0を返す
-                return 0;
+                // エラーログは出力せず、例外は呼び出し元に返す
+                throw;
             }
         }
         

@@ -24,6 +24,7 @@ namespace OpenCL.Net
         InvalidProgram = -44,
         InvalidKernel = -48,
         InvalidKernelArgs = -52,
+        InvalidEvent = -58,
         InvalidBufferSize = -61,
         PlatformNotFoundKhr = -1001,
     }
@@ -110,5 +111,6 @@ namespace OpenCL.Net
         public static ErrorCode ReleaseProgram(Program program) => ErrorCode.InvalidProgram;
         public static ErrorCode ReleaseCommandQueue(CommandQueue queue) => ErrorCode.InvalidCommandQueue;
         public static ErrorCode ReleaseContext(Context context) => ErrorCode.InvalidContext;
+        public static ErrorCode ReleaseEvent(Event e) => ErrorCode.InvalidEvent;
     }
 }
