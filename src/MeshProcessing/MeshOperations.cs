@@ -145,6 +145,7 @@ namespace SelbeZo.MeshProcessing
                                 DateTime.Now - metadata.CreatedAt > CacheExpiration)
                             {
                                 File.Delete(file);
+                                File.Delete(file + ".meta");
                             }
                         }
                         catch (Exception)
@@ -255,12 +256,11 @@ namespace SelbeZo.MeshProcessing
                                 _cacheLock.ExitWriteLock();
                             }
                             
-                            _cacheHits++;
-                            
                             // プログラムを作成して返す
                             var program = CreateProgramFromBinary(context, device, binary);
                             if (!program.Equals(default(OpenCL.Net.Program)))
                             {
+                                _cacheHits++;
                                 return program;
                             }
                         }
